@@ -1,0 +1,9 @@
+/// <summary>
+/// Store item categories: two cube currencies and energy.
+/// </summary>
+public enum eStoreItemType
+{
+	kGoldCubes,
+	kBlueCubes,
+	kEnergy
+}
