@@ -165,12 +165,7 @@ public class CAssetLoader : MonoBehaviour
 
     public static string GetBundleDirectory()
     {
-        string path = Application.persistentDataPath + "/" + BUNDLE_DIR;
-        if (path[0] == '/')
-        {
-            path = path.Substring(1);
-        }
-        return path;
+        return Application.persistentDataPath + "/" + BUNDLE_DIR;
     }
 
 

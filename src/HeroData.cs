@@ -1,0 +1,6 @@
+/// <summary>
+/// A character's data, referenced by HeroCollectionInfo.
+/// </summary>
+public class HeroData
+{
+}
