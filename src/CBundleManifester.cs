@@ -459,6 +459,8 @@ public class CBundleManifester : MonoBehaviour
         BinaryWriter writer = new BinaryWriter(file.OpenWrite());
         writer.Write(abBytes);
         writer.Close();
+        // FileInfo keeps the Exists that it read before the write, and MoveTo checks it.
+        file.Refresh();
 
         FileInfo old = new FileInfo(bundlePath);
         if (old != null && old.Exists)

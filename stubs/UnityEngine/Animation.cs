@@ -44,6 +44,11 @@ namespace UnityEngine
             get { return m_states.Exists(s => s.m_playing); }
         }
 
+        public bool IsPlaying(string name)
+        {
+            return this[name].m_playing;
+        }
+
         /// <summary>Stops the other clips and plays this one from its start.</summary>
         public void Play(string animation)
         {
