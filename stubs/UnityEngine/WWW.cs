@@ -53,7 +53,7 @@ namespace UnityEngine
                     bytes = response.Content.ReadAsByteArrayAsync().Result;
                 }
             }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is HttpRequestException || e is InvalidOperationException)
+            catch (Exception e)
             {
                 error = e.Message;
             }
