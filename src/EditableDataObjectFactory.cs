@@ -29,7 +29,7 @@ public static class EditableDataObjectFactory
         Type type = null;
         foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
-            type = type ?? assembly.GetType(typeName ?? string.Empty);
+            type = type ?? (typeName == null ? null : assembly.GetType(typeName));
         }
         if (type == null)
         {
