@@ -196,10 +196,11 @@ public class CAssetLoader : MonoBehaviour
             int index = queueObj.m_assetPathStr.LastIndexOf("/");
             string bundleName = queueObj.m_assetPathStr.Substring(index + 1);
 
-            // A cache hit returns the shared asset without adding a reference.
+            // A cache hit returns the shared asset with one more reference, owned by this request.
             if (m_assetDict.ContainsKey(bundleName))
             {
                 la = m_assetDict[bundleName];
+                la.Ref();
             }
             else
             {
@@ -211,7 +212,7 @@ public class CAssetLoader : MonoBehaviour
                 }
             
                 // Retries until something loads. A corrupt downloaded bundle, or a resource that
-                // cannot be found, loops back here after asking the manifester for a new copy.
+                // cannot be found but that the manifester is now downloading, loops back here.
                 while (true)
                 {
                     if (m_usePersistentBundles)
@@ -335,14 +336,18 @@ public class CAssetLoader : MonoBehaviour
                                 la.CreateFrom(queueObj);
                                 la.Ref();
                                 la.m_asset = Resources.Load(queueObj.m_assetPathStr);
-                                // A pooled object was already reserved and referenced on this
-                                // attempt; the retry reserves another one.
+                                // A name that no download is coming for is called back with no
+                                // asset; before a retry, this attempt's pooled object goes back.
                                 if (la.m_asset == null)
                                 {
                                     List<string> bNames = new List<string>();
                                     bNames.Add(assetPath);
                                     CBundleManifester.Singleton.CheckForNew(bNames);
-                                    continue;
+                                    if (CBundleManifester.Singleton.WaitingToUpdateBundle(assetPath))
+                                    {
+                                        Unload(la);
+                                        continue;
+                                    }
                                 }
                                 if (la.m_asset is GameObject)
                                 {

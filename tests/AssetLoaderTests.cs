@@ -75,7 +75,10 @@ public class AssetLoaderTests
         Scene.Ship("Bundles/hero.bytes", Scene.Bundle("hero.prefab", ""));
         CLoadedAsset first = Load("hero");
         GameObject hero = first.InstantiatedGO;
+        Assert.Same(first, Load("hero"));
 
+        m_loader.Unload(first);
+        Assert.True(hero != null);
         m_loader.Unload(first);
         Assert.True(hero == null);
         GameObject again = Load("hero").InstantiatedGO;
@@ -95,6 +98,19 @@ public class AssetLoaderTests
         };
 
         Assert.Equal("fetched again", Text(Load("menu")));
+    }
+
+    [Fact]
+    public void ANameFoundNowhereIsCalledBackWithNoAssetAndTheQueueGoesOn()
+    {
+        Scene.Ship("Bundles/menu.bytes", Scene.Bundle("menu.txt", "menu"));
+        List<CLoadedAsset> loaded = new List<CLoadedAsset>();
+        m_loader.LoadAsset("nowhere", (asset, param) => loaded.Add(asset), null);
+        m_loader.LoadAsset("menu", (asset, param) => loaded.Add(asset), null);
+        Scene.Frames(20);
+        Assert.Equal(2, loaded.Count);
+        Assert.Null(loaded[0].m_asset);
+        Assert.Equal("menu", Text(loaded[1]));
     }
 
     [Fact]
