@@ -157,10 +157,12 @@ public class CAssetManager : IManagedSingleton
             cbParam.m_project.m_ptr = existingProject;
 
             existingProject.m_refCnt++;
+            // The project keeps the loader reference of its first load.
+            CAssetLoader.Singleton.Unload(asset);
             DataEditor.ProjectObject.ProjectLoadedCallback cb = cbParam.m_callback;
             if (cb != null)
             {
-                cb(existingProject, cbParam.m_param);
+                cb((cbParam.m_parent ?? existingProject) as DataEditor.ProjectObject, cbParam.m_param);
             }
             
             return;
@@ -171,8 +173,7 @@ public class CAssetManager : IManagedSingleton
 
         ProjectCallbackParams cbp = param as ProjectCallbackParams;
         EditableDataObjectFactory.m_currentLoadedAsset = asset;
-        // Each project gets a new list; nested loads replace it, so the list is only correct until
-        // the next project starts.
+        // Each project gets a new list, which records its assets until its PostLoad has run.
         m_currentList = new List<DataEditor.EditableDataObjectAsset>();
         if (textAsset != null)
         {
@@ -195,6 +196,7 @@ public class CAssetManager : IManagedSingleton
             EditableDataObjectFactory.FixupPointers();
 
             go.PostLoad(cbp.m_transform);
+            m_currentList = null;
             cbp.m_project.m_ptr = go;
 
             DataEditor.ProjectObject.ProjectLoadedCallback cb = null;
@@ -321,7 +323,10 @@ public class CAssetManager : IManagedSingleton
         }
         for (int i = 0; i < keys.Count; ++i)
         {
-            this.UnloadProject(keys[i], pos[i]);
+            while (m_loadedProjects.ContainsKey(keys[i]))
+            {
+                this.UnloadProject(keys[i], pos[i]);
+            }
         }
     }
 

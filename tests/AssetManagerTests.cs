@@ -32,6 +32,9 @@ public class AssetManagerTests
         Scene.Ship("Bundles/subA.bytes", Scene.Bundle("subA.json", "{\"type\": \"DataEditor.ProjectObject\"}"));
         Scene.Ship("Bundles/subB.bytes", Scene.Bundle("subB.json", "{\"type\": \"DataEditor.ProjectObject\"}"));
         Scene.Ship("Bundles/broken.bytes", Scene.Bundle("other.json", "{}"));
+        Scene.Ship("Bundles/twice.bytes", Scene.Bundle("twice.json", "{\"type\": \"DataEditor.ProjectObject\", " +
+            "\"m_referencedProjects\": [{\"m_resourcename\": \"subT\"}, {\"m_resourcename\": \"subT\"}]}"));
+        Scene.Ship("Bundles/subT.bytes", Scene.Bundle("subT.json", "{\"type\": \"TestProject\"}"));
     }
 
     // Loads the project and runs frames; the callbacks that came, in order.
@@ -59,12 +62,25 @@ public class AssetManagerTests
     }
 
     [Fact]
+    public void ASubProjectNamedTwiceIsLoadedOnceAndCountedTwiceForItsParent()
+    {
+        DataEditor.ProjectObject parent = Assert.Single(LoadProject("twice"));
+        Assert.Equal(2, parent.m_loadedReferenceProjects);
+        TestProject sub = (TestProject)parent.m_referencedProjectObjects[1].m_ptr;
+        Assert.Same(sub, parent.m_referencedProjectObjects[0].m_ptr);
+        Assert.Equal(1, sub.m_postLoadLateCalls);
+    }
+
+    [Fact]
     public void ALoadedProjectIsSharedAndFreedOnlyAtItsLastUnload()
     {
         TestProject parent = (TestProject)LoadProject("projects/parent")[0];
         DataEditor.ProjectObject subA = parent.m_referencedProjectObjects[0].m_ptr;
         Object icon = parent.m_icon.m_asset;
         Assert.Same(parent, Assert.Single(LoadProject("projects/parent", 0)));
+        Scene.Ship("note.txt", System.Text.Encoding.UTF8.GetBytes("note"));
+        DataEditor.EditableDataObjectAsset note = new DataEditor.EditableDataObjectAsset { m_resourcename = "note" };
+        CAssetManager.Singleton.LoadAsset(note, new CLoadedAsset());
 
         CAssetManager.Singleton.UnloadProject("projects/parent", parent);
         Assert.True(icon != null);
@@ -72,6 +88,7 @@ public class AssetManagerTests
         CAssetManager.Singleton.UnloadProject("projects/parent", parent);
         Assert.True(icon == null);
         Assert.Null(subA.m_loadedAsset);
+        Assert.NotNull(note.m_asset);
     }
 
     [Fact]
@@ -85,6 +102,7 @@ public class AssetManagerTests
     {
         TestProject parent = (TestProject)LoadProject("projects/parent")[0];
         Object icon = parent.m_icon.m_asset;
+        LoadProject("projects/parent", 0);
         CAssetManager.Singleton.UnloadAll();
         Assert.True(icon == null);
         Assert.Empty(LoadProject("projects/parent", 0));
