@@ -181,7 +181,9 @@ public class CBundleManifester : MonoBehaviour
 
     public delegate void LoadedCallback();
 
-    public void LoadVersions(LoadedCallback cb)
+    // A manifest that still fails to load after regenerating it is checked against the server as
+    // it stands.
+    public void LoadVersions(LoadedCallback cb, bool regenerate = true)
     {
         string filename = "BundleManifest.txt";
         if (!CFileWriter.FileExistsEncrypted(filename))
@@ -225,9 +227,14 @@ public class CBundleManifester : MonoBehaviour
         catch (System.Exception e)       
         {
             DebugConsole.LogError("Exception Caught while loading BundleManifest.txt: " + e);
+            if (!regenerate)
+            {
+                StartCoroutine(CheckVersions(cb));
+                return;
+            }
             DebugConsole.Log("Load Versions");
             LoadResourceVersion();
-            LoadVersions(cb);
+            LoadVersions(cb, false);
         }
     }
 
@@ -314,15 +321,16 @@ public class CBundleManifester : MonoBehaviour
                 {
                     GetNewBundles(s_serverPath, updateList);
                 }
-                if (cb != null)
-                {
-                    cb();
-                }
-                if (m_callbackGO != null && m_callback.Length > 0)
-                {
-                    m_callbackGO.SendMessage(m_callback, SendMessageOptions.DontRequireReceiver);
-                }
             }
+        }
+        // Without the server's versions, the bundles on hand are used.
+        if (cb != null)
+        {
+            cb();
+        }
+        if (m_callbackGO != null && m_callback.Length > 0)
+        {
+            m_callbackGO.SendMessage(m_callback, SendMessageOptions.DontRequireReceiver);
         }
     }
 
@@ -435,7 +443,7 @@ public class CBundleManifester : MonoBehaviour
             sb.Append(hash[i].ToString("x2"));
         }
         string sb1 = sb.ToString();
-        if (!bd.MD5.Equals(sb1))
+        if (!sb1.Equals(bd.MD5))
         {
             DebugConsole.LogError("MD5s don't match \n" + sb1 + "\n" + bd.MD5);
             return;

@@ -63,6 +63,18 @@ public class BundleManifesterTests
     }
 
     [Fact]
+    public void WithNoServerAndAManifestThatCannotBeReadOrRegeneratedBothCallbacksStillCome()
+    {
+        File.Delete(Path.Combine(Scene.Resources, "Manifest.json"));
+        Directory.CreateDirectory(Scene.Persistent);
+        CFileWriter.SaveTextEncrypted("BundleManifest.txt", "[{\"BundleName\": \"a.bytes\"}, {\"BundleName\": \"a.bytes\"}]");
+        bool called = false;
+        LoadVersions(m => called = true);
+        Assert.True(called);
+        Assert.Equal(1, m_receiver.m_calls);
+    }
+
+    [Fact]
     public void ABundleWhoseMd5DoesNotMatchIsNotKept()
     {
         Scene.Serve("menu.bytes", Scene.Bundle("menu.txt", "menu"), 1, -1, "0123456789abcdef0123456789abcdef");
