@@ -42,7 +42,7 @@ public class IdolWebcam : MonoBehaviour {
         if (webCamIndex == -1) {
             return;
         }
-        m_webCameraTexture = new WebCamTexture(webCamIndex, Screen.width, Screen.height);
+        m_webCameraTexture = new WebCamTexture(WebCamTexture.devices[webCamIndex].name, Screen.width, Screen.height);
         m_webCameraTexture.name = "WebCamTexture";
         m_webCamMaterial.mainTexture = m_webCameraTexture;
     }

@@ -28,9 +28,9 @@ namespace UnityEngine
     {
         public static WebCamDevice[] devices { get; set; } = new WebCamDevice[0];
 
-        public WebCamTexture(int deviceIndex, int requestedWidth, int requestedHeight)
+        public WebCamTexture(string deviceName, int requestedWidth, int requestedHeight)
         {
-            deviceName = devices[deviceIndex].name;
+            this.deviceName = deviceName;
         }
 
         public string deviceName { get; private set; }
