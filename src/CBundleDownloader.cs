@@ -25,7 +25,7 @@ public class CBundleDownloader : MonoBehaviour
     private static string   COPY_SENTINEL_FILE = "CopySentinel.snt";
 
     private static string   ENVIRONMENT = "Internal";
-    private static string   DOWNLOAD_SERVER_URL = "http://bundles.example/Bundles/" + ENVIRONMENT + "/android/";
+    private static string   DOWNLOAD_SERVER_URL = "https://bundles.example/Bundles/" + ENVIRONMENT + "/android/";
 
     private static CBundleDownloader s_instance = null;
     
@@ -84,6 +84,7 @@ public class CBundleDownloader : MonoBehaviour
             m_currentDownloadBundleName = pair.Value.m_bundleName;
             Debug.Log("Downloading " + bundleUrl);
 
+            bool written = false;
             m_currentDownload = new WWW (bundleUrl);
             yield return m_currentDownload;
             if (m_currentDownload.error != null)
@@ -92,7 +93,7 @@ public class CBundleDownloader : MonoBehaviour
             }
             else
             {
-                WriteBundle(pair.Value.m_bundleName, m_currentDownload.bytes);
+                written = WriteBundle(pair.Value.m_bundleName, m_currentDownload.bytes);
             }
 
             m_currentDownload.Dispose();
@@ -102,11 +103,14 @@ public class CBundleDownloader : MonoBehaviour
 
             yield return null;
 
-            WriteSentinel(COPY_SENTINEL_FILE, pair.Value.m_bundleName);
-            CopyBundle(pair.Value.m_bundleName);
-            UnpdateVersionFile(pair.Key, pair.Value);
-            DeleteBundle(pair.Value.m_bundleName);
-            DeleteSentinel(COPY_SENTINEL_FILE);
+            if (written)
+            {
+                WriteSentinel(COPY_SENTINEL_FILE, pair.Value.m_bundleName);
+                CopyBundle(pair.Value.m_bundleName);
+                UnpdateVersionFile(pair.Key, pair.Value);
+                DeleteBundle(pair.Value.m_bundleName);
+                DeleteSentinel(COPY_SENTINEL_FILE);
+            }
             m_currentDownloadBundleName = string.Empty;
 
             yield return null;
