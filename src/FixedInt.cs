@@ -48,19 +48,19 @@ public struct FixedInt
 		int wholeFi = whole << c_shiftedBits;
 		// Thousandths are scaled before dividing to keep precision: 500 gives 32768000 / 1000 =
 		// 32768, which is 0.5.
-		int thoudandthsFi = (thousandths << c_shiftedBits) / 1000;
+		int thousandthsFi = (thousandths << c_shiftedBits) / 1000;
 		
 		FixedInt result = new FixedInt();
-		result.fi = wholeFi + thoudandthsFi;
+		result.fi = wholeFi + thousandthsFi;
 		return result;
 	}
 
 	public static FixedInt FromThousandths(int thousandths)
 	{
-		int thoudandthsFi = (thousandths << c_shiftedBits) / 1000;
+		int thousandthsFi = (thousandths << c_shiftedBits) / 1000;
 
 		FixedInt result = new FixedInt();
-		result.fi = thoudandthsFi;
+		result.fi = thousandthsFi;
 		return result;
 	}
 
@@ -80,25 +80,25 @@ public struct FixedInt
 	/// </summary>
 	public static int Mul(int xf, int yf)
 	{
-		long uResult = ((long)xf * yf) >> 16;
+		long uResult = ((long)xf * yf) >> c_shiftedBits;
 
 		return (int)uResult;
 	}
 
 	public static FixedInt Mul(FixedInt x, FixedInt y)
 	{
-		long uResult = ((long)x.fi * y.fi) >> 16;
+		long uResult = ((long)x.fi * y.fi) >> c_shiftedBits;
 		return new FixedInt((int)uResult);
 	}
 
 	public void Mul(FixedInt y)
 	{
-		fi = (int)((long)fi * y.fi >> 16);
+		fi = (int)((long)fi * y.fi >> c_shiftedBits);
 	}
 
 	public void Mul(int yf)
 	{
-		fi = (int)((long)fi * yf >> 16);
+		fi = (int)((long)fi * yf >> c_shiftedBits);
 	}
 
 	/// <summary>
