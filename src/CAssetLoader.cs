@@ -159,8 +159,7 @@ public class CAssetLoader : MonoBehaviour
 
     string GetLoadDirectory()
     {
-        var path = "file:///";
-        return path;
+        return "file:///";
     }
 
     public static string GetBundleDirectory()
@@ -351,7 +350,7 @@ public class CAssetLoader : MonoBehaviour
                                 }
                                 if (la.m_asset is GameObject)
                                 {
-                                    la.m_instantiated = (GameObject)Instantiate((GameObject)la.m_asset);
+                                    la.m_instantiated = (GameObject)Instantiate(la.m_asset);
                                 }
                             }
                         }
