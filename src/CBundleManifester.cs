@@ -195,9 +195,7 @@ public class CBundleManifester : MonoBehaviour
         try
         {
             string json = CFileWriter.LoadTextEncrypted(filename);
-            ArrayList decodedArray = null;
-
-            decodedArray = MiniJSON.jsonDecode(json) as ArrayList;
+            ArrayList decodedArray = MiniJSON.jsonDecode(json) as ArrayList;
 
             if (decodedArray == null)
             {
@@ -442,10 +440,10 @@ public class CBundleManifester : MonoBehaviour
         {
             sb.Append(hash[i].ToString("x2"));
         }
-        string sb1 = sb.ToString();
-        if (!sb1.Equals(bd.MD5))
+        string hashString = sb.ToString();
+        if (!hashString.Equals(bd.MD5))
         {
-            DebugConsole.LogError("MD5s don't match \n" + sb1 + "\n" + bd.MD5);
+            DebugConsole.LogError("MD5s don't match \n" + hashString + "\n" + bd.MD5);
             return;
         }
 
