@@ -181,46 +181,46 @@ public class CAssetManager : IManagedSingleton
             
 
             Hashtable hashTable = MiniJSON.jsonDecode(jsonString) as Hashtable;
-            DataEditor.ProjectObject go = EditableDataObjectFactory.CreateObject(hashTable, null, null, null, -1, -1) as DataEditor.ProjectObject;
-            go.m_loadedAsset = asset;
+            DataEditor.ProjectObject project = EditableDataObjectFactory.CreateObject(hashTable, null, null, null, -1, -1) as DataEditor.ProjectObject;
+            project.m_loadedAsset = asset;
 
-            go.m_refCnt++;
-            go.m_callback = cbp.m_callback;
-            go.m_referencedAssets = Singleton.GetAssetList();
+            project.m_refCnt++;
+            project.m_callback = cbp.m_callback;
+            project.m_referencedAssets = Singleton.GetAssetList();
             // m_param points at the parent for sub-projects, so completion is reported to the
             // parent.
-            go.m_param = cbp.m_parent == null ? go : cbp.m_parent;
-            m_loadedProjects.Add(asset.m_assetPathStr, go);
+            project.m_param = cbp.m_parent == null ? project : cbp.m_parent;
+            m_loadedProjects.Add(asset.m_assetPathStr, project);
 
             // Pointers are fixed up before PostLoad so objects see resolved references.
             EditableDataObjectFactory.FixupPointers();
 
-            go.PostLoad(cbp.m_transform);
+            project.PostLoad(cbp.m_transform);
             m_currentList = null;
-            cbp.m_project.m_ptr = go;
+            cbp.m_project.m_ptr = project;
 
             DataEditor.ProjectObject.ProjectLoadedCallback cb = null;
-            if (go.m_referencedProjects != null && go.m_referencedProjects.Count > 0)
+            if (project.m_referencedProjects != null && project.m_referencedProjects.Count > 0)
             {
-                go.m_referencedProjectObjects = new List<DataEditor.Ptr<DataEditor.ProjectObject>>();
-                for (int n = 0; n < go.m_referencedProjects.Count; ++n)
+                project.m_referencedProjectObjects = new List<DataEditor.Ptr<DataEditor.ProjectObject>>();
+                for (int n = 0; n < project.m_referencedProjects.Count; ++n)
                 {
                     DataEditor.Ptr<DataEditor.ProjectObject> p = new DataEditor.Ptr<DataEditor.ProjectObject>();
-                    go.m_referencedProjectObjects.Add(p);
+                    project.m_referencedProjectObjects.Add(p);
                     
                     cb = new DataEditor.ProjectObject.ProjectLoadedCallback(ReferencesLoaded);
                     // Sub-projects are queued with priority so they load before other requests
                     // that are already waiting.
-                    LoadProject(go.m_referencedProjects[n].m_resourcename, cb, go, ref p, cbp.m_transform, cbp.m_param, true);
+                    LoadProject(project.m_referencedProjects[n].m_resourcename, cb, project, ref p, cbp.m_transform, cbp.m_param, true);
                 }
             }
             else
             {
                     // With no sub-projects, the late step and the callback run immediately.
-                    go.PostLoadLate();
-                    if (go.m_callback != null)
+                    project.PostLoadLate();
+                    if (project.m_callback != null)
                     {
-                        go.m_callback(go.m_param as DataEditor.ProjectObject, cbp.m_param);
+                        project.m_callback(project.m_param as DataEditor.ProjectObject, cbp.m_param);
                     }
 
             }
