@@ -107,7 +107,7 @@ public class CBundleDownloader : MonoBehaviour
             {
                 WriteSentinel(COPY_SENTINEL_FILE, pair.Value.m_bundleName);
                 CopyBundle(pair.Value.m_bundleName);
-                UnpdateVersionFile(pair.Key, pair.Value);
+                UpdateVersionFile(pair.Key, pair.Value);
                 DeleteBundle(pair.Value.m_bundleName);
                 DeleteSentinel(COPY_SENTINEL_FILE);
             }
@@ -172,11 +172,11 @@ public class CBundleDownloader : MonoBehaviour
             string dirName = bundleName.Substring(0, lastIndex);
             Debug.Log("Checking directory: " + m_downloadDir.FullName + dirName);
             
-            DirectoryInfo fileinfo = new DirectoryInfo(m_downloadDir.FullName + dirName);
-            if(!fileinfo.Exists)
+            DirectoryInfo directory = new DirectoryInfo(m_downloadDir.FullName + dirName);
+            if(!directory.Exists)
             {
                 Debug.Log("Creating directory: " + m_downloadDir.FullName + dirName);
-                fileinfo.Create();
+                directory.Create();
             }
         }
         
@@ -191,8 +191,8 @@ public class CBundleDownloader : MonoBehaviour
             writer.Write(abBytes);
         }
         
-        float ti = Time.realtimeSinceStartup - time;
-        Debug.Log("Write out of " + file.Name + " took " + ti.ToString() + " sceonds");
+        float timeTaken = Time.realtimeSinceStartup - time;
+        Debug.Log("Write out of " + file.Name + " took " + timeTaken.ToString() + " sceonds");
 
         return true;
     }
@@ -214,11 +214,11 @@ public class CBundleDownloader : MonoBehaviour
             string dirName = bundleName.Substring(0, lastIndex);
             Debug.Log("Checking directory: " + m_bundleDir.FullName + dirName);
             
-            DirectoryInfo fileinfo = new DirectoryInfo(m_bundleDir.FullName + dirName);
-            if(!fileinfo.Exists)
+            DirectoryInfo directory = new DirectoryInfo(m_bundleDir.FullName + dirName);
+            if(!directory.Exists)
             {
                 Debug.Log("Creating directory: " + m_bundleDir.FullName + dirName);
-                fileinfo.Create();
+                directory.Create();
             }
         }
 
@@ -227,13 +227,13 @@ public class CBundleDownloader : MonoBehaviour
         
         System.IO.File.Copy(sourcePath, destPath, true);
         
-        float ti = Time.realtimeSinceStartup - time;
-        Debug.Log("Copy of " + bundleName + " took " + ti.ToString() + " sceonds");
+        float timeTaken = Time.realtimeSinceStartup - time;
+        Debug.Log("Copy of " + bundleName + " took " + timeTaken.ToString() + " sceonds");
 
         return true;
     }
     
-    private void UnpdateVersionFile(string key, CTempVersionClass abVersion)
+    private void UpdateVersionFile(string key, CTempVersionClass abVersion)
     {
     }
 
